@@ -9,8 +9,6 @@ using System.Threading;
 using HarmonyLib;
 using RoR2;
 using SimpleJSON;
-using BepInex = BepInEx;
-using BepInExPaths = BepInEx.Paths;
 
 namespace Torrenix.Starstorm2Multi
 {
@@ -35,13 +33,13 @@ namespace Torrenix.Starstorm2Multi
             MethodInfo createDictionary = formatTokenManager == null
                 ? null
                 : formatTokenManager.GetMethod("CreateFormattingDictionary", StaticMembers);
-            BepInex.PluginInfo msuPlugin;
-            BepInex.PluginInfo ss2Plugin;
+            BepInEx.PluginInfo msuPlugin;
+            BepInEx.PluginInfo ss2Plugin;
             // The patch is applied only for the exact pair MSU 2.6.3 and Starstorm 2 0.6.46. Any
             // other version combination leaves formatting untouched.
             if (createDictionary != null &&
-                BepInex.Bootstrap.Chainloader.PluginInfos.TryGetValue("com.TeamMoonstorm.MSU", out msuPlugin) &&
-                BepInex.Bootstrap.Chainloader.PluginInfos.TryGetValue("com.TeamMoonstorm.Starstorm2", out ss2Plugin) &&
+                BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("com.TeamMoonstorm.MSU", out msuPlugin) &&
+                BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("com.TeamMoonstorm.Starstorm2", out ss2Plugin) &&
                 (Version)msuPlugin.Metadata.Version == new Version(2, 6, 3) &&
                 (Version)ss2Plugin.Metadata.Version == new Version(0, 6, 46))
             {

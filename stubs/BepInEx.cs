@@ -40,11 +40,6 @@ namespace BepInEx
         public string Location { get; set; }
     }
 
-    // Named by a using alias in the plug-in; it uses none of its members.
-    public static class Paths
-    {
-    }
-
     public abstract class BaseUnityPlugin
     {
         // As the loader does: the plug-in's PluginInfo is the one listed under its own GUID, and
