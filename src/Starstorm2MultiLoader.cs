@@ -40,8 +40,8 @@ namespace Torrenix.Starstorm2Multi
             if (createDictionary != null &&
                 BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("com.TeamMoonstorm.MSU", out msuPlugin) &&
                 BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("com.TeamMoonstorm.Starstorm2", out ss2Plugin) &&
-                (Version)msuPlugin.Metadata.Version == new Version(2, 6, 3) &&
-                (Version)ss2Plugin.Metadata.Version == new Version(0, 6, 46))
+                msuPlugin.Metadata.Version == new Version(2, 6, 3) &&
+                ss2Plugin.Metadata.Version == new Version(0, 6, 46))
             {
                 // The prefix is static, so it logs through this static copy of the instance
                 // logger.
