@@ -235,7 +235,7 @@ namespace Torrenix.Starstorm2Multi
 
                 FieldInfo rawMapField = msuFileLoaderType.GetField(
                     "_languageNameToRawTokenData",
-                    BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
+                    StaticMembers);
                 if (rawMapField == null)
                 {
                     Logger.LogError("MSU.LanguageFileLoader._languageNameToRawTokenData field not found.");
