@@ -22,7 +22,7 @@ namespace Torrenix.Starstorm2Multi
         private const BindingFlags InstanceMembers = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
         private static BepInEx.Logging.ManualLogSource compatibilityLog;
         private Harmony formattingPatch;
-        private FieldInfo configFiles;
+        private FieldInfo configFilesField;
         private MethodInfo refreshLanguage;
         private BepInEx.Configuration.ConfigFile itemsConfig;
         private int refreshPending;
@@ -47,12 +47,12 @@ namespace Torrenix.Starstorm2Multi
                 // logger.
                 compatibilityLog = Logger;
                 formattingPatch = new Harmony("com.Torrenix.Starstorm2_LanguagePack.formatting");
-                MethodInfo expectedValues = typeof(Starstorm2MultiLoader).GetMethod(
+                MethodInfo banditIndexFix = typeof(Starstorm2MultiLoader).GetMethod(
                     "FixBanditIndex",
                     StaticMembers);
-                if (expectedValues != null)
+                if (banditIndexFix != null)
                 {
-                    formattingPatch.Patch(createDictionary, new HarmonyMethod(expectedValues));
+                    formattingPatch.Patch(createDictionary, new HarmonyMethod(banditIndexFix));
                 }
             }
 
@@ -60,12 +60,12 @@ namespace Torrenix.Starstorm2Multi
                 ? null
                 : formatTokenManager.GetMethod("AddTokensFromLanguageFileLoaderAndFormatThem", StaticMembers);
             Type configSystem = msu.GetType("MSU.Config.ConfigSystem");
-            configFiles = configSystem == null
+            configFilesField = configSystem == null
                 ? null
                 : configSystem.GetField("_identifierToConfigFile", StaticMembers);
             // The load hook is added only when both reflected members exist. That lets
-            // ObserveItemConfig read configFiles without a null check.
-            if (refreshLanguage != null && configFiles != null)
+            // ObserveItemConfig read configFilesField without a null check.
+            if (refreshLanguage != null && configFilesField != null)
             {
                 RoR2Application.onLoadFinished += ObserveItemConfig;
             }
@@ -83,7 +83,7 @@ namespace Torrenix.Starstorm2Multi
                 return;
             }
 
-            object tranquilizerExpectedValues = null;
+            object tranquilizerEntry = null;
             PropertyInfo formattingIndex = null;
             foreach (object entry in __0)
             {
@@ -116,23 +116,23 @@ namespace Torrenix.Starstorm2Multi
 
                 // Any other index, or a second entry at 1, makes the case ambiguous, so the whole
                 // fix is abandoned.
-                if (!object.Equals(value, 1) || tranquilizerExpectedValues != null)
+                if (!object.Equals(value, 1) || tranquilizerEntry != null)
                 {
                     return;
                 }
 
-                tranquilizerExpectedValues = entry;
+                tranquilizerEntry = entry;
                 formattingIndex = index;
             }
 
             // The write waits until after the loop, so a disqualifying entry later in the list
             // still prevents it.
-            if (tranquilizerExpectedValues == null)
+            if (tranquilizerEntry == null)
             {
                 return;
             }
 
-            formattingIndex.SetValue(tranquilizerExpectedValues, 0, null);
+            formattingIndex.SetValue(tranquilizerEntry, 0, null);
             if (compatibilityLog != null)
             {
                 compatibilityLog.LogInfo("Restored the Starstorm 2 Bandit tranquilizer damage argument to index 0.");
@@ -143,7 +143,7 @@ namespace Torrenix.Starstorm2Multi
         {
             // Unsubscribes itself, so the item config is looked up only once.
             RoR2Application.onLoadFinished -= ObserveItemConfig;
-            IDictionary configMap = configFiles.GetValue(null) as IDictionary;
+            IDictionary configMap = configFilesField.GetValue(null) as IDictionary;
             itemsConfig = configMap != null && configMap.Contains("SS2.Items")
                 ? configMap["SS2.Items"] as BepInEx.Configuration.ConfigFile
                 : null;
