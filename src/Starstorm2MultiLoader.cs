@@ -340,9 +340,7 @@ namespace Torrenix.Starstorm2Multi
             int added = 0;
             foreach (string key in stringsNode.Keys)
             {
-                JSONNode valueNode = stringsNode[key];
-                string value = valueNode.Value;
-                targetDict[key] = value;
+                targetDict[key] = stringsNode[key].Value;
                 // Counts every key in the file, including ones that overwrote existing values.
                 added++;
             }
